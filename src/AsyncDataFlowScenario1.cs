@@ -105,7 +105,7 @@ namespace CALDAZA.VCF35.ResourceMgr
 		
 		/// <summary>
 		/// Teardown order matters. The event is set first so a polling thread blocked in WaitOne
-		/// wakes and sees the disposing flags. It is joined before the event is closed so it never
+		/// wakes and sees the disposing or reset flags. It is joined before the event is closed so it never
 		/// waits on a closed handle. The pools and the memory pool are released last.
 		/// </summary>
 		private void FreeResource()
@@ -215,8 +215,10 @@ namespace CALDAZA.VCF35.ResourceMgr
 				//info loaded from xml and success
 				if (bLoadCfg)
 				{
-					//release current resources
+					//release current resources; m_bReset lets the polling thread end
+					m_bReset = true;
 					FreeResource();
+					m_bReset = false;
 					//
 					//inspections used mem pool setting:
 					m_InspUsedMemPool = new LocMemBufferPool(m_ConfFromFile.imgw, m_ConfFromFile.imgh, m_ConfFromFile.imgf, m_ConfFromFile.nInspMemPoolMin, true);
@@ -481,7 +483,7 @@ namespace CALDAZA.VCF35.ResourceMgr
 		private bool m_bStopPollingJobDone = false;
 		/// <summary>
 		/// Polling thread state machine. State 0 waits for the activation event, and the 5000 ms
-		/// timeout lets the loop recheck the dispose flags. State 1 polls every 100 ms until all
+		/// timeout lets the loop recheck the dispose and reset flags. State 1 polls every 100 ms until all
 		/// jobs are done or a stop is requested, then reports through AsyncDoneCall and returns to
 		/// state 0.
 		/// </summary>
@@ -489,7 +491,7 @@ namespace CALDAZA.VCF35.ResourceMgr
 		{
 			int nSts = 0;
 			SeqBasicDataItem contex = new SeqBasicDataItem(this, typeof(AsyncDataFlowScenario1));
-			while (!m_bDisposing && !m_bDisposed)
+			while (!m_bDisposing && !m_bDisposed && !m_bReset)
 			{
 				switch (nSts)
 				{

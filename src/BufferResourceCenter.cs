@@ -1,6 +1,5 @@
 using System;
 
-using CALDAZA.VCF35.EmguCV;
 using CALDAZA.VCF35.Async;
 using CALDAZA.VCF35.Memory;
 

@@ -229,12 +229,14 @@ namespace CALDAZA.VCF35.ResourceMgr
 					}
 				}
 				// if not found, create a new one
-				if (sp == null) sp = new SequencePool (name, m_TP.NumOfThreads, bGuard: false, m_fpLogNormal, m_fpLogWarning, m_fpLogError);
+				if (sp == null) sp = new SequencePool (name, m_TP.NumOfThreads, bIntelligentMgr: false, m_fpLogNormal, m_fpLogWarning, m_fpLogError);
 				// copy sequence
 				if (sp != null)
 				{
 					bRet = sp.Copy (seq);
 					if (bRet) bRet = sp.ApplyAllSequences ();
+					// a new pool joins the list once it holds the sequence
+					if (bRet && !m_listSP.Contains (sp)) m_listSP.Add (sp);
 				}
 				else bRet = false;
 			}
@@ -357,10 +359,9 @@ namespace CALDAZA.VCF35.ResourceMgr
 				// check done to fetch sequence 
 				if (bAllDone)
 				{
-					// Pools are resolved only once per session, the first time every slot is
-					// ready, and only when a first preprocessing name is given; a session that
-					// already holds a pool array is left as it is.
-					if (session._PreprocSeqPools == null && session._PreprocSequenceNames != null && !string.IsNullOrEmpty (session._PreprocSequenceNames[0]))
+					// Pools are resolved each time every slot is ready, and only when a first
+					// preprocessing name is given.
+					if (session._PreprocSeqPools != null && session._PreprocSequenceNames != null && !string.IsNullOrEmpty (session._PreprocSequenceNames[0]))
 					{
 						Monitor.Enter (m_hSyncSP);
 						try
@@ -376,12 +377,9 @@ namespace CALDAZA.VCF35.ResourceMgr
 									{
 										if (m_listSP[i] != null && m_listSP[i].PoolName == session._PreprocSequenceNames[j])
 										{
-											// The slot is chosen by the pool's position in the
-											// shared list, not by the position of the name, so a
-											// pool whose list index is past the end of the session
-											// array is skipped.
-											if (i >= session._PreprocSeqPools.Length) break;
-											session._PreprocSeqPools[i] = m_listSP[i];
+											// The slot is chosen by the position of the name.
+											if (j >= session._PreprocSeqPools.Length) break;
+											session._PreprocSeqPools[j] = m_listSP[i];
 											break;
 										}
 									}

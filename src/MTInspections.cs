@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Threading;
 
 using CALDAZA.VCF35.Async;
-using CALDAZA.VCF35.EmguCV;
 using CALDAZA.VCF35.Memory;
 using CALDAZA.VCF35.Sequence;
 
