@@ -97,7 +97,7 @@ public class FrameworkTests
 		using (LocMemBufferPool mp = new LocMemBufferPool(W, H, 8, 1, false))
 		using (ExecImageInspectionThreadPool tp = new ExecImageInspectionThreadPool(mp, 1, "insp", null, null, null))
 		{
-			tp.CPUUtilizationThreshold = -1;
+			tp.CPUUtilizationThreshold = double.MinValue;
 			tp.PollingCpuLoadInterval = 20;
 			tp.PollingCpuLoadCount = 2;
 			tp.DispatchingIdleTimeout = 50;
