@@ -53,9 +53,8 @@ namespace CALDAZA.VCF35.ResourceMgr
 			if (_bOpening) return true;
 			_bOpening = true;
 
-			// _bOpening is left set on this path, so every later call returns through the check
-			// above.
-			if (_bOpened) return true;
+			// An open center is left as it is.
+			if (_bOpened) { _bOpening = false; return true; }
 
 			_bOpened = true;
 

@@ -269,24 +269,26 @@ namespace CALDAZA.VCF35.ResourceMgr
         /// </summary>
         internal void Close()
         {
-            // Closing twice is ignored, so handlers and buffers are released only once.
-            if (_bInvalid)  //re-call!
-                return;
-            _bInvalid = true;
-            
-            //contx
-            if (_fpHandleContxt != null)
-                _fpHandleContxt(_SessionContxt);
-            _SessionContxt = null;
-            _fpHandleContxt = null;
-
-            //automation handlers
-            _bWriteFile = false;
-            _fpGetFileName = null;
-
+            // The image lock is held throughout, so ConvertThenResetSrc never copies a context
+            // that is being released here.
             Monitor.Enter(_hSyncAnImage);
             try
             {
+                // Closing twice is ignored, so handlers and buffers are released only once.
+                if (_bInvalid)  //re-call!
+                    return;
+                _bInvalid = true;
+
+                //contx
+                if (_fpHandleContxt != null)
+                    _fpHandleContxt(_SessionContxt);
+                _SessionContxt = null;
+                _fpHandleContxt = null;
+
+                //automation handlers
+                _bWriteFile = false;
+                _fpGetFileName = null;
+
                 //array
                 if (_arrImages != null)
                 {
@@ -303,6 +305,8 @@ namespace CALDAZA.VCF35.ResourceMgr
                             //return buffer
                             if (_arrImages[i]._PoolItem != null)
                                 _arrImages[i]._PoolItem.Back2Owner();
+                            else if (_arrImages[i]._Buffer != null)
+                                _arrImages[i]._Buffer.Dispose();
                             _arrImages[i]._Buffer = null;
                             _arrImages[i]._PoolItem = null;
                         }

@@ -241,8 +241,16 @@ namespace CALDAZA.VCF35.ResourceMgr
                                             {
                                                 _BinSem.Release();
                                             }
+                                            cpuCounter.Dispose();
                                             throw new Exception("MTProcessingThreadDispatcher/Dispatching: a thread cannot accept a new job! ");
                                         }
+                                    }
+                                    else
+                                    {
+                                        // Terminating: the job is dropped, which frees its buffers,
+                                        // and the worker goes back to the pool.
+                                        if (thread != null) _ThreadPool.Enqueue(thread);
+                                        job.Dispose();
                                     }
                                 }
                             }
@@ -251,6 +259,7 @@ namespace CALDAZA.VCF35.ResourceMgr
                 }
             }
 
+            cpuCounter.Dispose();
             _bDispatchingTAlive = false;
         }
 

@@ -81,6 +81,7 @@ namespace CALDAZA.VCF35.ResourceMgr
 										{
 											if (m_listSessions[i]._arrImages[j]._fpHandleContxt != null) m_listSessions[i]._arrImages[j]._fpHandleContxt (m_listSessions[i]._arrImages[j]._ImgContxt);
 											if (m_listSessions[i]._arrImages[j]._PoolItem != null) m_listSessions[i]._arrImages[j]._PoolItem.Back2Owner ();
+											else if (m_listSessions[i]._arrImages[j]._Buffer != null) m_listSessions[i]._arrImages[j]._Buffer.Dispose ();
 										}
 									}
 								}
@@ -410,7 +411,17 @@ namespace CALDAZA.VCF35.ResourceMgr
 			// check to handle camera buffer or not
 			if (!m_bEnableHandleBuff) return true;
 			// check the camera index is allowed or not
-			if (!m_AllowanceRxIndex.Contains (index)) return true;
+			bool bAllowed = false;
+			Monitor.Enter (m_hSyncRxIndex);
+			try
+			{
+				bAllowed = m_AllowanceRxIndex.Contains (index);
+			}
+			finally
+			{
+				Monitor.Exit (m_hSyncRxIndex);
+			}
+			if (!bAllowed) return true;
 			// check resources
 			if (m_BP == null || m_ActiveSession == null) return false;
 			if (m_fpPreprocDoneCall == null) return false;
@@ -985,7 +996,8 @@ namespace CALDAZA.VCF35.ResourceMgr
 				Monitor.Enter (m_hSyncSessions);
 				try
 				{
-					if (m_listSessions != null) m_listSessions.Remove (hSession);
+					// a session Dispose already cleared from the list was released there
+					if (m_listSessions != null && m_listSessions.Remove (hSession)) hSession.Close ();
 				}
 				finally
 				{
@@ -1108,10 +1120,11 @@ namespace CALDAZA.VCF35.ResourceMgr
 							// check to break or not
 							if (bAbort) break;
 						}
+						// the first entry carries the images whether or not the first pool gave an item
+						if (i == 0) ExceedPrevSeqInfo.Add (new PrevSequenceInfo (false, new List<StepCallingResultInfo> 
+							{ new StepCallingResultInfo (null, null, null, 0, new SeqBasicDataItem[] { new SeqBasicDataItem (ctx._Images, typeof (MTProcessedImages)) }) }));
 						if (seq != null)
 						{
-							if (i == 0) ExceedPrevSeqInfo.Add (new PrevSequenceInfo (false, new List<StepCallingResultInfo> 
-								{ new StepCallingResultInfo (null, null, null, 0, new SeqBasicDataItem[] { new SeqBasicDataItem (ctx._Images, typeof (MTProcessedImages)) }) }));
 							// execute it
 							byte[] outList = null;
 							if (seq.Data.ExecSequenceEx (ExecSeqSubfunction.NoneSubfunction, ref ExceedPrevSeqInfo, false, ref outList) == SeqCallRetCode.Success)
@@ -1139,6 +1152,8 @@ namespace CALDAZA.VCF35.ResourceMgr
 								string.Format ("[{0}::ExecPreprocessBuffer] thread {1} request a sequence {2} timeout.", 
 									this.m_strGivenName, threadNm, i)
 							);
+							// a null entry keeps the later results at their pools' positions
+							ExceedPrevSeqInfo.Add (null);
 						}
 					}
 					ctx._Images.CurrentExecSeqCount += 1;

@@ -261,21 +261,28 @@ namespace CALDAZA.VCF35.ResourceMgr
 							if (imgs.InspectionSequences[i] == vdsi[j].Data.Name)
 							{ dsi = vdsi[j]; if (dsi == null) break; seq = dsi.Data; break; }
 						}
-						if (dsi == null && m_Sequences != null && m_Sequences.Count > 0)
+						// The pool list is searched under the sequence lock, so no other thread
+						// changes or clears it meanwhile.
+						Monitor.Enter(m_hSyncSeqs);
+						try
 						{
-							for (Int32 j = 0; j < m_Sequences.Count; j++)
+							if (dsi == null && m_Sequences != null && m_Sequences.Count > 0)
 							{
-								if (m_Sequences[j] != null && m_Sequences[j].PoolName == imgs.InspectionSequences[i])
+								for (Int32 j = 0; j < m_Sequences.Count; j++)
 								{
-									if ((dsi = m_Sequences[j].Get()) == null) break;
-									// A pool item with no data is handed back at once and counts
-									// as not found.
-									if (dsi.Data == null) { dsi.Back2Owner(); break; }
-									bExisted = true;
-									seq = dsi.Data; break;
+									if (m_Sequences[j] != null && m_Sequences[j].PoolName == imgs.InspectionSequences[i])
+									{
+										if ((dsi = m_Sequences[j].Get()) == null) break;
+										// A pool item with no data is handed back at once and counts
+										// as not found.
+										if (dsi.Data == null) { dsi.Back2Owner(); break; }
+										bExisted = true;
+										seq = dsi.Data; break;
+									}
 								}
 							}
 						}
+						finally { Monitor.Exit(m_hSyncSeqs); }
 						if (seq == null)
 						{
 							if (m_fpLogWarning != null)

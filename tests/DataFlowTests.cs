@@ -64,6 +64,17 @@ public class DataFlowTests
 			Assert.Equal(new[] { 30.5 }, Seen()[0].Means);
 			Assert.Empty(Seen()[1].Preprocessed);
 			Assert.Equal(new[] { 20.5 }, Seen()[1].Means);
+
+			// a pool removed after the session resolved it times out; the next one still gets the images
+			Assert.True(flow.PreprocessNewSeq(Seq("AddTen"), "prep"));
+			uint id2 = 0;
+			Assert.True(flow.PreprocessCreateImageSession(null, null, 2, false, false, new[] { "prep", "other" }, new[] { "insp" }, ref id2));
+			Assert.True(AddImage(flow, id2, 0, 20));
+			Assert.True(AddImage(flow, id2, 1, 40));
+			Assert.True(flow.PreprocessRemoveSeq("prep"));
+			Assert.True(flow.PreprocessAddImageDone(id2));
+			WaitUntil(() => Seen().Length == 3, 30000);
+			Assert.Equal(new[] { "other:TestSteps::Sum=0" }, Seen()[2].Preprocessed);
 		}
 	}
 
