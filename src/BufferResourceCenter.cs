@@ -135,14 +135,12 @@ namespace CALDAZA.VCF35.ResourceMgr
 			if (item == null) return IntPtr.Zero;
 
 			ComMemBuffer buf = item.Data;
-			// The shared buffer is read through its LocMemBuffer form for size, bit count and
-			// address.
-			w = ((LocMemBuffer)buf).Width;
-			h = ((LocMemBuffer)buf).Height;
-			unitBitCount = ((LocMemBuffer)buf).Bits;
+			w = buf.Width;
+			h = buf.Height;
+			unitBitCount = buf.Bits;
 			context = item;
 			
-			return ((LocMemBuffer)buf).Buffer;
+			return buf.Buffer;
 		}
 		public void ReleaseComMem(object context)
 		{
