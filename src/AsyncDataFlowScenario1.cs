@@ -490,7 +490,6 @@ namespace CALDAZA.VCF35.ResourceMgr
 		private void PollingJobDone()
 		{
 			int nSts = 0;
-			SeqBasicDataItem contex = new SeqBasicDataItem(this, typeof(AsyncDataFlowScenario1));
 			while (!m_bDisposing && !m_bDisposed && !m_bReset)
 			{
 				switch (nSts)
