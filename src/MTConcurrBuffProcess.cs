@@ -404,7 +404,7 @@ namespace CALDAZA.VCF35.ResourceMgr
 		/// Returns true without storing anything when buffer handling is off or the camera index is
 		/// not allowed, so the caller treats such frames as handled and not as errors.
 		/// </summary>
-		private bool CamerImageIncoming (int index, bool bRetry, IntPtr pBuff, int w, int h, int f, int aline)
+		private bool CameraImageIncoming (int index, bool bRetry, IntPtr pBuff, int w, int h, int f, int aline)
 		{
 			// check the state
 			if (this.m_bDisposing || this.m_bDisposed) return false;
@@ -521,15 +521,15 @@ namespace CALDAZA.VCF35.ResourceMgr
 		}
 		public void HandleCamImageAsync (int index, ECamImgStatus imgMode, IntPtr pBuff, int w, int h, int f, int aline)
 		{
-			CamerImageIncoming (index, true, pBuff, w, h, f, aline);
+			CameraImageIncoming (index, true, pBuff, w, h, f, aline);
 		}
 		public void HandleCamImageSync (int index, int status, IntPtr pBuffer, int w, int h, int f, int line)
 		{
-			CamerImageIncoming (index, true, pBuffer, w, h, f, line);
+			CameraImageIncoming (index, true, pBuffer, w, h, f, line);
 		}
 		public void HandleCamImageHw (int index, int status, IntPtr pBuffer, int w, int h, int f, int line)
 		{
-			CamerImageIncoming (index, true, pBuffer, w, h, f, line);
+			CameraImageIncoming (index, true, pBuffer, w, h, f, line);
 		}
 		public void AddAllowanceCamIndex (int index)
 		{
@@ -773,7 +773,7 @@ namespace CALDAZA.VCF35.ResourceMgr
 			return bRet;
 		}
 		/// <summary>
-		/// The index is stored without a range check; CamerImageIncoming checks it against the
+		/// The index is stored without a range check; CameraImageIncoming checks it against the
 		/// active session before using it.
 		/// </summary>
 		public bool SetCurrInfo (int nArrIdx, SeqBasicDataItem dat, SeqBasicDataItemResourceHandler fpHandleDat)
@@ -1050,7 +1050,7 @@ namespace CALDAZA.VCF35.ResourceMgr
 		#region MT job dispatch functions (core)
 		/// <summary>
 		/// Runs each session pool in order on a worker thread, passing earlier results forward
-		/// through ExceedPrevSeqInfo, whose entry i matches pool i. The first entry also carries
+		/// through prevSeqInfo, whose entry i matches pool i. The first entry also carries
 		/// the image set as input. Entries for null or failed pools are null.
 		/// </summary>
 		bool ExecPreprocessBuffer (string threadNm, string jobNm, object context)
@@ -1064,7 +1064,7 @@ namespace CALDAZA.VCF35.ResourceMgr
 			{
 				// local variables
 				bool bAbort = false;
-				List<PrevSequenceInfo> ExceedPrevSeqInfo = new List<PrevSequenceInfo> ();
+				List<PrevSequenceInfo> prevSeqInfo = new List<PrevSequenceInfo> ();
 				// local resource to back allocated sequence
 				List<DataQueueItem<SeqStepsCallInfo>> buffSeqHandle = new List<DataQueueItem<SeqStepsCallInfo>> ();
 				// execute sequences
@@ -1076,10 +1076,10 @@ namespace CALDAZA.VCF35.ResourceMgr
 						// first sequence must not be null
 						if (i == 0)
 						{
-							ExceedPrevSeqInfo.Add (new PrevSequenceInfo (false, new List<StepCallingResultInfo> 
+							prevSeqInfo.Add (new PrevSequenceInfo (false, new List<StepCallingResultInfo> 
 								{ new StepCallingResultInfo (null, null, null, 0, new SeqBasicDataItem[] { new SeqBasicDataItem (ctx._Images, typeof (MTProcessedImages)) }) }));
 						}
-						else ExceedPrevSeqInfo.Add (null);
+						else prevSeqInfo.Add (null);
 					}
 					else
 					{
@@ -1121,19 +1121,19 @@ namespace CALDAZA.VCF35.ResourceMgr
 							if (bAbort) break;
 						}
 						// the first entry carries the images whether or not the first pool gave an item
-						if (i == 0) ExceedPrevSeqInfo.Add (new PrevSequenceInfo (false, new List<StepCallingResultInfo> 
+						if (i == 0) prevSeqInfo.Add (new PrevSequenceInfo (false, new List<StepCallingResultInfo> 
 							{ new StepCallingResultInfo (null, null, null, 0, new SeqBasicDataItem[] { new SeqBasicDataItem (ctx._Images, typeof (MTProcessedImages)) }) }));
 						if (seq != null)
 						{
 							// execute it
 							byte[] outList = null;
-							if (seq.Data.ExecSequenceEx (ExecSeqSubfunction.NoneSubfunction, ref ExceedPrevSeqInfo, false, ref outList) == SeqCallRetCode.Success)
+							if (seq.Data.ExecSequenceEx (ExecSeqSubfunction.NoneSubfunction, ref prevSeqInfo, false, ref outList) == SeqCallRetCode.Success)
 							{
-								ExceedPrevSeqInfo.Add (new PrevSequenceInfo (false, seq.Data.ResultHistory, false, seq.Data.CarryingInfoHistory, false, seq.Data.DrawingHistory));
+								prevSeqInfo.Add (new PrevSequenceInfo (false, seq.Data.ResultHistory, false, seq.Data.CarryingInfoHistory, false, seq.Data.DrawingHistory));
 							} 
 							else
 							{
-								ExceedPrevSeqInfo.Add (null);
+								prevSeqInfo.Add (null);
 							}
 							// back major info
 							string[] strStepList = null;
@@ -1153,7 +1153,7 @@ namespace CALDAZA.VCF35.ResourceMgr
 									this.m_strGivenName, threadNm, i)
 							);
 							// a null entry keeps the later results at their pools' positions
-							ExceedPrevSeqInfo.Add (null);
+							prevSeqInfo.Add (null);
 						}
 					}
 					ctx._Images.CurrentExecSeqCount += 1;
@@ -1166,16 +1166,16 @@ namespace CALDAZA.VCF35.ResourceMgr
 				buffSeqHandle.Clear ();
 				buffSeqHandle = null;
 				// free per-step step calling info.
-				for (int i = 0; i < ExceedPrevSeqInfo.Count; i++)
+				for (int i = 0; i < prevSeqInfo.Count; i++)
 				{
-					if (ExceedPrevSeqInfo[i] != null) 
+					if (prevSeqInfo[i] != null) 
 					{
-						ExceedPrevSeqInfo[i].Dispose ();
-						ExceedPrevSeqInfo[i] = null;
+						prevSeqInfo[i].Dispose ();
+						prevSeqInfo[i] = null;
 					}
 				}
-				ExceedPrevSeqInfo.Clear ();
-				ExceedPrevSeqInfo = null;
+				prevSeqInfo.Clear ();
+				prevSeqInfo = null;
 				// back to process previous state
 				if (bAbort) return false;
 			}
