@@ -1006,7 +1006,7 @@ namespace CALDAZA.VCF35.ResourceMgr
 				return;
 			}
 			// nornal action
-			MTProcessedImages tItem = MTCBPSessionDat.ConvertThenResetSrc (hSession);
+			MTProcessedImages images = MTCBPSessionDat.ConvertThenResetSrc (hSession);
 			SequencePool[] pools = hSession._PreprocSeqPools;
 			bool bWriteFile = hSession._bWriteFile;
 			bool bWriteFree = hSession._bWriteFree;
@@ -1027,23 +1027,23 @@ namespace CALDAZA.VCF35.ResourceMgr
 			{
 				if ((pools == null || pools[0] == null) && !bWriteFile)
 				{
-					if (this.m_fpPreprocDoneCall (tItem)) tItem = null;
+					if (this.m_fpPreprocDoneCall (images)) images = null;
 				}
 				else
 				{
-					MTPreprocJobContext context = new MTPreprocJobContext (tItem, pools, bWriteFile, bWriteFree, fpFileGetName);
+					MTPreprocJobContext context = new MTPreprocJobContext (images, pools, bWriteFile, bWriteFree, fpFileGetName);
 					MTProcessingJob job = new MTProcessingJob (
 						null, ExecPreprocessBuffer, ExecPreprocessBufferDone,
 						HandlePreprocessBufferResource, context, null
 					);
-					if (m_TP.AddJob (job) == MTProcAddJobRetCode.Success) tItem = null;
+					if (m_TP.AddJob (job) == MTProcAddJobRetCode.Success) images = null;
 				}
 			}
 			// free if failed
-			if (tItem != null)
+			if (images != null)
 			{
-				tItem.Dispose ();
-				tItem = null;
+				images.Dispose ();
+				images = null;
 			}
 		}
 		#endregion
