@@ -347,16 +347,15 @@ namespace CALDAZA.VCF35.ResourceMgr
 				session._arrImages[nWhichIdx]._Buffer = buff.Data;
 				session._arrImages[nWhichIdx]._bReady = true;
 				// check all done or not
-				bool bFlag = true;
+				bAllDone = true;
 				for (int i = 0; i < session._arrImages.Length; i++)
 				{
 					if (session._arrImages[i] == null || !session._arrImages[i]._bReady || session._arrImages[i]._Buffer == null)
 					{
-						bFlag = false;
+						bAllDone = false;
 						break;
 					}
 				}
-				bAllDone = bFlag;
 				// check done to fetch sequence 
 				if (bAllDone)
 				{
