@@ -221,7 +221,7 @@ namespace CALDAZA.VCF35.ResourceMgr
 			MTProcessedImages imgs = context as MTProcessedImages;
 			if (imgs == null || m_bDisposing || m_bDisposed) return false;
 
-			bool bRet = false;
+			bool bFailed = false;
 
 			// Only the first name is checked; if it is null or empty, no sequence runs and the
 			// images are only disposed.
@@ -291,7 +291,7 @@ namespace CALDAZA.VCF35.ResourceMgr
 									imgs.InspectionSequences[i]));
 							// A sequence that cannot be got stops the chain, and the job returns
 							// false.
-							bRet = true;
+							bFailed = true;
 							break;
 						}
 
@@ -345,7 +345,7 @@ namespace CALDAZA.VCF35.ResourceMgr
 			// The images are disposed here whether the chain succeeded or not.
 			imgs.Dispose();
 
-			return !bRet;
+			return !bFailed;
 		}
 		private void ExecInspectionImagesDone(object context)
 		{
