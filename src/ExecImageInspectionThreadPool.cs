@@ -281,7 +281,7 @@ namespace CALDAZA.VCF35.ResourceMgr
 
             // check add load image buffer data
             {
-                bool bIsPushData = false;
+                bool bNeedReload = false;
                 // Only images with neither Buffer nor BufferOwner need the pool; if any exist, a
                 // null pool makes the job unrunnable.
                 for (int i = 0; i < processedImages.Images.Length; i++)
@@ -289,15 +289,15 @@ namespace CALDAZA.VCF35.ResourceMgr
                     if (processedImages.Images[i] != null)
                     {
                         if (processedImages.Images[i].Buffer == null && processedImages.Images[i].BufferOwner == null
-                            && bIsPushData == false)
+                            && bNeedReload == false)
                         {
-                            bIsPushData = true;
+                            bNeedReload = true;
                             break;
                         }
                     }
                 }
                 // can't continue if tools not exist.
-                if (bIsPushData == true && mp == null)
+                if (bNeedReload == true && mp == null)
                 {
                     job.Dispose();
                     job = null;
@@ -305,7 +305,7 @@ namespace CALDAZA.VCF35.ResourceMgr
                 }
 
                 bool[] bFlgItemAllocated = new bool[processedImages.Images.Length];
-                bool bLoadReduplicatedError = false;
+                bool bLoadError = false;
                 bool bRetryAllocFailed = false;
                 for (int i = 0; i < processedImages.Images.Length; i++)
                 {
@@ -321,7 +321,7 @@ namespace CALDAZA.VCF35.ResourceMgr
                         if (string.IsNullOrEmpty(processedImages.Images[i].FilePath) || File.Exists(processedImages.Images[i].FilePath) == false)
                         {
                             if (m_fpLogWarning != null) m_fpLogWarning(50, string.Format("[{0}::CheckJobContext] file error, cannot reload from file.", _ThreadPool.IDName));
-                            bLoadReduplicatedError = true;
+                            bLoadError = true;
                             break;
                         }
 
@@ -334,7 +334,7 @@ namespace CALDAZA.VCF35.ResourceMgr
                             if (item != null) break;
                             if (_bDisposing || _bDisposed || _bTerminating)
                             {
-                                bLoadReduplicatedError = true;
+                                bLoadError = true;
                                 break;
                             }
                             System.Threading.Thread.Sleep(m_nBuffAllocWaitRetryMs);
@@ -350,7 +350,7 @@ namespace CALDAZA.VCF35.ResourceMgr
                             // when the load fails.
                             item.Back2Owner();
                             item = null;
-                            bLoadReduplicatedError = true;
+                            bLoadError = true;
                             break;
                         }
                         processedImages.Images[i].BufferOwner = item;
@@ -380,7 +380,7 @@ namespace CALDAZA.VCF35.ResourceMgr
                     if (sync != null) sync.Release();
                     return false;
                 }
-                if (bLoadReduplicatedError == true)
+                if (bLoadError == true)
                 {
                     job.Dispose();
                     job = null;
